@@ -1,0 +1,9 @@
+using System.Xml.Serialization;
+
+namespace Velbezo
+{
+    public class IgnoreItem
+    {
+        public string filename { get; set; }
+    }
+}
