@@ -542,7 +542,7 @@ namespace Velbezo
                 }
                 else
                 {
-                    string sp = cn.path.TrimEnd('\\');
+                    string sp = cn.path.TrimEnd(Path.DirectorySeparatorChar);
                     System.IO.Directory.Move(sp, cn.root + newpath.TrimEnd('/'));
 
                     cn.res.StatusCode = 201;
@@ -585,7 +585,7 @@ namespace Velbezo
                 if ((fi.Attributes & System.IO.FileAttributes.Directory) == System.IO.FileAttributes.Directory)
                 {
 
-                        string sp = cn.path.TrimEnd('\\');
+                        string sp = cn.path.TrimEnd(Path.DirectorySeparatorChar);
                         FileSystem.CopyDirectory(sp, (cn.root + newpath.TrimEnd('/')),overwrite);
                 }
                 else

@@ -40,7 +40,7 @@ namespace Velbezo
         {
             objlist.Clear();
 
-            string[] asmfiles = System.IO.Directory.GetFiles(".\\", "*.dll");
+            string[] asmfiles = System.IO.Directory.GetFiles(".", "*.dll");
 
             foreach(var file in asmfiles) {
 

@@ -80,7 +80,7 @@ namespace Velbezo
             // Windows Service(Daemon) as Serviceの実行中にファイルの更新があった場合のイベント
             if (!File.Exists(filename_config))
                 File.Create(filename_config).Dispose();
-            fsw = new System.IO.FileSystemWatcher(".\\", filename_config);
+            fsw = new System.IO.FileSystemWatcher(".", filename_config);
             fsw.Changed += new System.IO.FileSystemEventHandler(
                 delegate(object obj, System.IO.FileSystemEventArgs e)
                 {
@@ -114,7 +114,7 @@ namespace Velbezo
                 hstnm = "Unknown";
             }
 
-            System.IO.Directory.CreateDirectory(".\\log");
+            System.IO.Directory.CreateDirectory("./log");
             // 日付のログファイルを作っていく
             using (StreamWriter wrt = new StreamWriter(new FileStream("./log/" + System.DateTime.Now.ToString("yyMMdd") + ".log", FileMode.Append, FileAccess.Write, FileShare.Read)))
                 wrt.WriteLine("{0}\t{1}\t{2}\t{3}\t{4}\t{5}\t{6}\t{7}", now, elapse, method, request, status, realm, rmaddr, hstnm);
@@ -148,15 +148,15 @@ namespace Velbezo
                 hostinfo = systemdata.HostList.SingleOrDefault(x => (int.Parse(x.port) == req.LocalEndPoint.Port && x.host == "*"));
             }
             Folder folder = systemdata.FolderList.Single(x => (x.path == hostinfo.path));
-            string root = folder.path.TrimEnd('\\');
+            string root = folder.path.TrimEnd(Path.DirectorySeparatorChar);
             string[] url_Query = req.RawUrl.Split(@"?".ToCharArray(), 2);
             string url = url_Query[0];
-            string path = root + url.Replace(@"/", @"\");
+            string path = root + url.Replace('/', Path.DirectorySeparatorChar);
             string CGIArg = url_Query.Length == 2 ? url_Query[1] : null;
             FileInfo fi = new FileInfo(path);
             string folderpath = fi.DirectoryName;
 
-            var inherit_folder = Folder.InheritFolder(apps, folderpath + "\\");
+            var inherit_folder = Folder.InheritFolder(apps, folderpath + Path.DirectorySeparatorChar);
             Folder folder2 = inherit_folder.Last();
             if (string.IsNullOrEmpty(folder2.password))
                 return AuthenticationSchemes.Anonymous;
@@ -234,17 +234,17 @@ namespace Velbezo
                 }
                 Folder folder = systemdata.FolderList.Single(x => (x.path == hostinfo.path));
 
-                info.root = folder.path.TrimEnd('\\');
+                info.root = folder.path.TrimEnd(Path.DirectorySeparatorChar);
                 // ?以降のCGI引数は直接扱えない（ファイル名に"?"が使用可能のため）
                 string[] url_Query = info.req.RawUrl.Split(@"?".ToCharArray(), 2);
                 info.url = url_Query[0];
-                info.path = info.root + info.url.Replace(@"/", @"\");
+                info.path = info.root + info.url.Replace('/', Path.DirectorySeparatorChar);
                 info.cgiArg = url_Query.Length == 2 ? url_Query[1] : null;
                 FileInfo fi = new FileInfo(info.path);
                 info.fileName = fi.Name;
                 info.extension = fi.Extension.ToLower();
                 info.folder = fi.DirectoryName;
-                var inherit_folder = Folder.InheritFolder(apps, info.folder + "\\");
+                var inherit_folder = Folder.InheritFolder(apps, info.folder + Path.DirectorySeparatorChar);
                 info.attr = inherit_folder.Last().attr;
                 if (inherit_folder.Last().proxy.enable)
                 {
@@ -253,7 +253,7 @@ namespace Velbezo
                     info.proxy.host = proxy.host;
                     info.proxy.port = proxy.port;
                     info.proxy.folder = proxy.folder;
-                    string realFolder = inherit_folder.Last().path.Replace(inherit_folder.First().path, "").TrimEnd('\\').Replace('\\', '/');
+                    string realFolder = inherit_folder.Last().path.Replace(inherit_folder.First().path, "").TrimEnd(Path.DirectorySeparatorChar).Replace(Path.DirectorySeparatorChar, '/');
                     info.proxy.url = c.Request.RawUrl.Replace(realFolder, "");
                 }
                 info.res.SendChunked = false;
@@ -269,6 +269,7 @@ namespace Velbezo
                 }
                 stream.WriteLine();
 
+                string remoteaddr = c.Request.RemoteEndPoint.ToString().Split(':')[0];
                 // プラグイン挿入列の一番手をコールする
                 foreach (var action in onConnect.GetInvocationList())
                 {
@@ -280,7 +281,6 @@ namespace Velbezo
                 info.ostrm.Close();
 
                 // logger
-                string remoteaddr = c.Request.RemoteEndPoint.ToString().Split(':')[0];
                 var elapse = DateTime.Now - info.startTime;
                 WriteLog(elapse.ToString(), remoteaddr, c.Request.HttpMethod, c.Request.RawUrl, "", c.Response.StatusCode.ToString());
 

@@ -221,7 +221,7 @@ namespace Velbezo
 				if (cn.proxy != null) {
 					return ProxyResponse(cn);
 				}
-				if (cn.path.EndsWith(@"\")) {
+				if (cn.path.EndsWith(Path.DirectorySeparatorChar.ToString())) {
 					//
 					// デフォルトファイルのテスト
 					//
