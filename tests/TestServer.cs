@@ -1,0 +1,117 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using Velbezo;
+using Xunit;
+
+// The server keeps static state and reads the current folder: the tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Velbezo.Tests
+{
+    // A temporary current folder with an httpd-config.xml, served as Service.OnStart does.
+    public sealed class TestServer : IDisposable
+    {
+        public readonly string Dir;
+        public readonly string Root;
+        public readonly int Port;
+        public readonly SystemData Data = new SystemData();
+        readonly string previousDir = Environment.CurrentDirectory;
+        Core core;
+
+        public TestServer()
+        {
+            Dir = Path.Combine(Path.GetTempPath(), "velbezo-" + Guid.NewGuid().ToString("N"));
+            Root = Path.Combine(Dir, "www");
+            Directory.CreateDirectory(Root);
+            Port = FreePort();
+            Data.FolderList.Add(new Folder { enable = true, path = Root, attr = { "root", "read" } });
+            Data.HostList.Add(new HostInfo { enable = true, host = "127.0.0.1", port = Port.ToString(), path = Root });
+            Data.AcceptList.Add(new AcceptItem { ext = ".txt", mimetype = "text/plain", handler = "File" });
+            Environment.CurrentDirectory = Dir;
+        }
+
+        public TestServer Start()
+        {
+            WriteConfig();
+            core = Core.Instance = new Core();
+            core.Start();
+            WaitFor(Port);
+            return this;
+        }
+
+        public void WriteConfig()
+        {
+            Serializer.Serialize<SystemData>("httpd-config.xml", Data);
+        }
+
+        public string File(string relative, string text)
+        {
+            string path = Path.Combine(Root, relative);
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            System.IO.File.WriteAllText(path, text);
+            return path;
+        }
+
+        public HttpResponseMessage Send(string method, string url, string body = null, params string[] headers)
+        {
+            return Send(Port, method, url, body, headers);
+        }
+
+        public static HttpResponseMessage Send(int port, string method, string url, string body = null, params string[] headers)
+        {
+            var client = new HttpClient(new HttpClientHandler { UseProxy = false, AllowAutoRedirect = false });
+            var request = new HttpRequestMessage(new HttpMethod(method), "http://127.0.0.1:" + port + url);
+            if (body != null)
+                request.Content = new StringContent(body, Encoding.UTF8);
+            for (int i = 0; i < headers.Length; i += 2)
+                request.Headers.TryAddWithoutValidation(headers[i], headers[i + 1]);
+            var response = client.SendAsync(request).Result;
+            response.Content.LoadIntoBufferAsync().Wait();
+            return response;
+        }
+
+        public static string Body(HttpResponseMessage response)
+        {
+            return response.Content.ReadAsStringAsync().Result;
+        }
+
+        public static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        public static void WaitFor(int port)
+        {
+            for (int i = 0; i < 100; i++)
+            {
+                try
+                {
+                    using (new TcpClient("127.0.0.1", port))
+                        return;
+                }
+                catch (SocketException)
+                {
+                    Thread.Sleep(100);
+                }
+            }
+            throw new TimeoutException("nothing answers on port " + port);
+        }
+
+        public void Dispose()
+        {
+            if (core != null)
+                core.Stop();
+            Environment.CurrentDirectory = previousDir;
+            try { Directory.Delete(Dir, true); } catch (IOException) { }
+        }
+    }
+}
