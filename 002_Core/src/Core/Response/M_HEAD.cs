@@ -18,7 +18,7 @@ namespace Velbezo
 				}
 				WebHeaderCollection whc = cn.res.Headers;
 				whc["response"] = "HTTP/1.1 200 OK";
-				whc["content-length"] = fi.Length.ToString();
+				cn.res.ContentLength64 = fi.Length;
 				cn.res.StatusCode = 200;
 			}
 			// HttpListenerExceptionをとる（　The specified network name is no longer available 等）

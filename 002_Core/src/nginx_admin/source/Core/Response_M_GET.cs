@@ -262,11 +262,11 @@ namespace Velbezo
 				} else if (accitem.handler.ToLower() == "executable") {
 					return ModResponse(cn);
 				}
-				return 400;
+				return cn.res.StatusCode = 400;
 			}
 			catch (Exception e) {
 				if(Core.debug)Console.WriteLine(string.Format("Exception:M_GET() {0}", e.Message));
-				return 403;
+				return cn.res.StatusCode = 403;
 			}
 		}
 
@@ -339,6 +339,7 @@ namespace Velbezo
 						length = to - from + 1;
 					} else {
 						from = info.Length - to;
+						length = to;
 					}
 
 					cn.res.StatusCode = 206;
@@ -392,7 +393,7 @@ namespace Velbezo
 				}
 			} catch (Exception e) {
 				if(Core.debug)Console.WriteLine(string.Format("Exception:M_GET.FileResponse {0}",e.Message));
-				return 400;
+				return cn.res.StatusCode = 400;
 			}
 		}
 		int TextResponse(UrlInfo cn)
@@ -578,7 +579,7 @@ namespace Velbezo
 						proc.Kill();
 					}
 				}
-				return 400;
+				return cn.res.StatusCode = 400;
 			}
 		}
 	}
