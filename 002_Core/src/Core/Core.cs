@@ -86,9 +86,12 @@ namespace Velbezo
                 {
                     if (e.ChangeType == System.IO.WatcherChangeTypes.Changed)
                     {
-                        ListenerStop();
-                        LoadConfig();
-                        ListenerStart();
+                        lock (listener)
+                        {
+                            ListenerStop();
+                            LoadConfig();
+                            ListenerStart();
+                        }
                     }
                 }
             );
