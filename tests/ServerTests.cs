@@ -1,4 +1,12 @@
+using System;
+using System.CodeDom.Compiler;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
 using System.Net;
+using System.Text;
+using System.Threading;
+using Microsoft.CSharp;
 using Xunit;
 using static Velbezo.Tests.TestServer;
 
@@ -7,17 +15,293 @@ namespace Velbezo.Tests
     public class ServerTests
     {
         [Fact]
-        public void StartsAndServesAStaticFileWithItsAcceptedType()
+        public void GetServesStaticFiles()
         {
             using (var server = new TestServer())
             {
                 server.File("hello.txt", "hello world");
+                server.File("digits.txt", "0123456789");
+                server.File("index.html", "<p>index</p>");
                 server.Start();
 
                 var response = server.Send("GET", "/hello.txt");
                 Assert.Equal(HttpStatusCode.OK, response.StatusCode);
                 Assert.Equal("hello world", Body(response));
                 Assert.Equal("text/plain", response.Content.Headers.ContentType.MediaType);
+
+                Assert.Equal("<p>index</p>", Body(server.Send("GET", "/")));
+
+                string etag = response.Headers.GetValues("etag").Single();
+                Assert.Equal(HttpStatusCode.NotModified, server.Send("GET", "/hello.txt", null, "If-None-Match", etag).StatusCode);
+
+                response = server.Send("GET", "/digits.txt", null, "Range", "bytes=2-4");
+                Assert.Equal(HttpStatusCode.PartialContent, response.StatusCode);
+                Assert.Equal("234", Body(response));
+                response = server.Send("GET", "/digits.txt", null, "Range", "bytes=-3");
+                Assert.Equal(HttpStatusCode.PartialContent, response.StatusCode);
+                Assert.Equal("789", Body(response));
+
+                Assert.Equal(HttpStatusCode.BadRequest, server.Send("GET", "/missing.txt").StatusCode);
+            }
+        }
+
+        [Fact]
+        public void IgnoredNamesAndExtensionsAreNotFound()
+        {
+            using (var server = new TestServer())
+            {
+                server.Data.IgnoreList.Add(new IgnoreItem { filename = ".ini" });
+                server.Data.IgnoreList.Add(new IgnoreItem { filename = "secret.txt" });
+                server.File("setup.ini", "x");
+                server.File("secret.txt", "x");
+                server.Start();
+
+                Assert.Equal(HttpStatusCode.NotFound, server.Send("GET", "/setup.ini").StatusCode);
+                Assert.Equal(HttpStatusCode.NotFound, server.Send("GET", "/secret.txt").StatusCode);
+            }
+        }
+
+        [Fact]
+        public void HeadOptionsAndUnknownMethods()
+        {
+            using (var server = new TestServer())
+            {
+                server.File("hello.txt", "hello world!");
+                server.Start();
+
+                var response = server.Send("HEAD", "/hello.txt");
+                Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+                Assert.Equal(12, response.Content.Headers.ContentLength);
+                Assert.Equal(HttpStatusCode.Forbidden, server.Send("HEAD", "/missing.txt").StatusCode);
+
+                response = server.Send("OPTIONS", "/");
+                Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+                Assert.Equal("1, 2", response.Headers.GetValues("DAV").Single());
+                Assert.Contains("PROPFIND", response.Content.Headers.Allow);
+
+                Assert.Equal(HttpStatusCode.BadRequest, server.Send("FROB", "/hello.txt").StatusCode);
+            }
+        }
+
+        [Fact]
+        public void CgiGetsTheQueryAndTheBody()
+        {
+            using (var server = new TestServer())
+            {
+                server.Data.AcceptList.Add(new AcceptItem { ext = ".pl", handler = "CGI", program = "perl" });
+                server.File("echo.pl",
+                    "read(STDIN, $body, $ENV{CONTENT_LENGTH}) if $ENV{CONTENT_LENGTH};\n" +
+                    "print \"HTTP/1.1 200 OK\\r\\nContent-Type: text/plain\\r\\n\\r\\n\";\n" +
+                    "print \"$ENV{REQUEST_METHOD} [$ENV{QUERY_STRING}] [$body]\";\n");
+                server.Start();
+
+                var response = server.Send("GET", "/echo.pl?a=1&b=2");
+                Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+                Assert.Equal("GET [a=1&b=2] []", Body(response));
+                Assert.Equal("POST [] [x=5]", Body(server.Send("POST", "/echo.pl", "x=5")));
+            }
+        }
+
+        [Fact]
+        public void ExecutableAnswersTheJsonItIsGiven()
+        {
+            using (var server = new TestServer())
+            {
+                server.Data.AcceptList.Add(new AcceptItem { ext = ".run", handler = "Executable" });
+                string program = server.File("echo.run",
+                    "#!/usr/bin/perl\n" +
+                    "use JSON::PP; use MIME::Base64;\n" +
+                    "binmode STDIN; binmode STDOUT;\n" +
+                    "read(STDIN, $n, 4); read(STDIN, $json, unpack('V', $n));\n" +
+                    "$in = decode_json($json);\n" +
+                    "$text = \"$in->{header}{'x-test'} $in->{path} \" . decode_base64($in->{body});\n" +
+                    "$out = encode_json({ code => 202, body => encode_base64($text, '') });\n" +
+                    "print pack('V', length $out), $out;\n");
+                Process.Start("chmod", "+x " + program).WaitForExit();
+                server.Start();
+
+                var response = server.Send("POST", "/echo.run", "payload", "X-Test", "yes");
+                Assert.Equal(HttpStatusCode.Accepted, response.StatusCode);
+                Assert.Equal("yes " + program + " payload", Body(response));
+            }
+        }
+
+        [Fact]
+        public void ProxyFolderIsAnsweredUpstream()
+        {
+            using (var server = new TestServer())
+            using (var upstream = new HttpListener())
+            {
+                int upstreamPort = FreePort();
+                upstream.Prefixes.Add("http://127.0.0.1:" + upstreamPort + "/");
+                upstream.Start();
+                new Thread(() =>
+                {
+                    var context = upstream.GetContext();
+                    byte[] body = Encoding.UTF8.GetBytes("upstream " + context.Request.RawUrl);
+                    context.Response.ContentLength64 = body.Length;
+                    context.Response.OutputStream.Write(body, 0, body.Length);
+                    context.Response.Close();
+                }).Start();
+                server.Data.FolderList.Add(new Folder
+                {
+                    enable = true,
+                    path = Path.Combine(server.Root, "api"),
+                    proxy = { enable = true, host = "127.0.0.1", port = upstreamPort.ToString(), folder = "/up" }
+                });
+                server.Start();
+
+                var response = server.Send("GET", "/api/item.txt?id=7");
+                Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+                Assert.Equal("upstream /up/item.txt?id=7", Body(response));
+            }
+        }
+
+        [Fact]
+        public void PasswordFolderAsksForBasicCredentials()
+        {
+            using (var server = new TestServer())
+            {
+                server.Data.FolderList.Add(new Folder { enable = true, path = Path.Combine(server.Root, "private"), password = "user:secret", attr = { "read" } });
+                server.File("private/note.txt", "private note");
+                server.Start();
+
+                var response = server.Send("GET", "/private/note.txt");
+                Assert.Equal(HttpStatusCode.Unauthorized, response.StatusCode);
+                Assert.Equal("Basic", response.Headers.WwwAuthenticate.Single().Scheme);
+
+                string credentials = Convert.ToBase64String(Encoding.UTF8.GetBytes("user:secret"));
+                response = server.Send("GET", "/private/note.txt", null, "Authorization", "Basic " + credentials);
+                Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+                Assert.Equal("private note", Body(response));
+            }
+        }
+
+        [Fact]
+        public void WebDavReadsAndChangesAFolder()
+        {
+            using (var server = new TestServer())
+            {
+                string dav = Path.Combine(server.Root, "dav");
+                server.Data.FolderList.Add(new Folder { enable = true, path = dav, attr = { "read", "write", "webdav" } });
+                server.File("dav/a.txt", "alpha");
+                server.File("dav/folder/inner.txt", "inner");
+                server.File("plain.txt", "plain");
+                server.Start();
+                string destination = "http://127.0.0.1:" + server.Port;
+
+                var response = server.Send("PROPFIND", "/dav/a.txt", null, "Depth", "0");
+                Assert.Equal(207, (int)response.StatusCode);
+                Assert.Contains("<D:href>/dav/a.txt</D:href>", Body(response));
+                Assert.DoesNotContain("/dav/folder", Body(response));
+                response = server.Send("PROPFIND", "/dav/", null, "Depth", "1");
+                Assert.Equal(207, (int)response.StatusCode);
+                Assert.Contains("<D:href>/dav/a.txt</D:href>", Body(response));
+                Assert.Contains("<D:href>/dav/folder</D:href>", Body(response));
+                Assert.Equal(HttpStatusCode.NotFound, server.Send("PROPFIND", "/plain.txt", null, "Depth", "0").StatusCode);
+
+                Assert.Equal(HttpStatusCode.Created, server.Send("PUT", "/dav/put.txt", "put body").StatusCode);
+                Assert.Equal("put body", Body(server.Send("GET", "/dav/put.txt")));
+                Assert.Equal(HttpStatusCode.Forbidden, server.Send("PUT", "/plain.txt", "no").StatusCode);
+                Assert.Equal("plain", File.ReadAllText(Path.Combine(server.Root, "plain.txt")));
+
+                Assert.Equal(HttpStatusCode.Created, server.Send("MKCOL", "/dav/made").StatusCode);
+                Assert.True(Directory.Exists(Path.Combine(dav, "made")));
+
+                Assert.Equal(HttpStatusCode.Created, server.Send("COPY", "/dav/a.txt", null, "Destination", destination + "/dav/b.txt", "Depth", "infinity", "Overwrite", "F").StatusCode);
+                Assert.Equal("alpha", File.ReadAllText(Path.Combine(dav, "b.txt")));
+                Assert.Equal(HttpStatusCode.Created, server.Send("COPY", "/dav/folder", null, "Destination", destination + "/dav/folder2/", "Depth", "infinity", "Overwrite", "T").StatusCode);
+                Assert.Equal("inner", File.ReadAllText(Path.Combine(dav, "folder2", "inner.txt")));
+
+                Assert.Equal(HttpStatusCode.Created, server.Send("MOVE", "/dav/b.txt", null, "Destination", destination + "/dav/c%20d.txt").StatusCode);
+                Assert.False(File.Exists(Path.Combine(dav, "b.txt")));
+                Assert.Equal("alpha", File.ReadAllText(Path.Combine(dav, "c d.txt")));
+
+                Assert.Equal(HttpStatusCode.NoContent, server.Send("DELETE", "/dav/put.txt").StatusCode);
+                Assert.False(File.Exists(Path.Combine(dav, "put.txt")));
+                Assert.Equal(HttpStatusCode.NoContent, server.Send("DELETE", "/dav/folder2").StatusCode);
+                Assert.False(Directory.Exists(Path.Combine(dav, "folder2")));
+
+                string update = "<?xml version=\"1.0\" encoding=\"utf-8\" ?><D:propertyupdate xmlns:D=\"DAV:\" xmlns:Z=\"urn:schemas-microsoft-com:\">" +
+                    "<D:set><D:prop><Z:Win32LastModifiedTime>Wed, 01 Jan 2020 10:20:30 GMT</Z:Win32LastModifiedTime></D:prop></D:set></D:propertyupdate>";
+                Assert.Equal(207, (int)server.Send("PROPPATCH", "/dav/a.txt", update).StatusCode);
+                Assert.Equal(new DateTime(2020, 1, 1, 10, 20, 30), File.GetLastWriteTime(Path.Combine(dav, "a.txt")));
+            }
+        }
+
+        [Fact]
+        public void AccessLogRecordsEachRequest()
+        {
+            using (var server = new TestServer())
+            {
+                server.File("hello.txt", "hello");
+                server.Start();
+                server.Send("GET", "/hello.txt?x=1");
+
+                // The line is written after the answer has gone out.
+                string log = Path.Combine(server.Dir, "log", DateTime.Now.ToString("yyMMdd") + ".log");
+                string line = "\tGET\t/hello.txt?x=1\t200\t", text = "";
+                for (int i = 0; i < 50 && !text.Contains(line); i++)
+                {
+                    Thread.Sleep(100);
+                    if (File.Exists(log))
+                        text = File.ReadAllText(log);
+                }
+                Assert.Contains(line, text);
+            }
+        }
+
+        [Fact]
+        public void RewrittenConfigIsReloaded()
+        {
+            using (var server = new TestServer())
+            {
+                server.File("hello.txt", "hello");
+                server.Start();
+
+                int port = FreePort();
+                server.Data.HostList[0].port = port.ToString();
+                server.WriteConfig();
+
+                // Each change event restarts the listener: ask until the new port answers.
+                string body = null;
+                for (int i = 0; i < 100 && body != "hello"; i++)
+                {
+                    Thread.Sleep(100);
+                    try { body = Body(Send(port, "GET", "/hello.txt")); }
+                    catch (AggregateException) { }
+                }
+                Assert.Equal("hello", body);
+            }
+        }
+
+        [Fact]
+        public void PluginInTheCurrentFolderAnswersFirst()
+        {
+            using (var server = new TestServer())
+            {
+                string source =
+                    "public class Plugin {\n" +
+                    "  public void Load(Velbezo.ICore core) {\n" +
+                    "    core.onConnect += info => {\n" +
+                    "      if (info.url != \"/plugin\") return;\n" +
+                    "      byte[] body = System.Text.Encoding.UTF8.GetBytes(\"from plugin\");\n" +
+                    "      info.res.ContentLength64 = body.Length;\n" +
+                    "      info.ostrm.Write(body, 0, body.Length);\n" +
+                    "      info.handled = true;\n" +
+                    "    };\n" +
+                    "  }\n" +
+                    "}\n";
+                var options = new CompilerParameters(new[] { typeof(ICore).Assembly.Location, "System.dll" }, Path.Combine(server.Dir, "plugin.dll"));
+                var result = new CSharpCodeProvider().CompileAssemblyFromSource(options, source);
+                Assert.False(result.Errors.HasErrors);
+                server.File("hello.txt", "hello");
+                server.Start();
+
+                var response = server.Send("GET", "/plugin");
+                Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+                Assert.Equal("from plugin", Body(response));
+                Assert.Equal("hello", Body(server.Send("GET", "/hello.txt")));
             }
         }
     }
