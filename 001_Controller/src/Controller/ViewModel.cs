@@ -78,6 +78,7 @@ namespace Controller
 
         void Discard()
         {
+            Load();
         }
 
         void Save()

@@ -88,7 +88,12 @@ namespace Controller.View
 
         private void buttonDelete_Click(object sender, RoutedEventArgs e)
         {
+            if (this.currentFolder == null) return;
             this.rootFolder.Remove(this.currentFolder);
+            folders.Remove(this.currentFolder.path);
+
+            treeview.ItemsSource = null;
+            treeview.ItemsSource = rootFolder;
         }
 
         private void treeview_SelectedItemChanged(object sender, RoutedPropertyChangedEventArgs<object> e)
