@@ -22,6 +22,8 @@ namespace Velbezo.Tests
                 server.File("hello.txt", "hello world");
                 server.File("digits.txt", "0123456789");
                 server.File("index.html", "<p>index</p>");
+                server.File("page.odd", "odd");
+                server.Data.AcceptList.Add(new AcceptItem { ext = ".odd", mimetype = "text/plain", handler = "Other" });
                 server.Start();
 
                 var response = server.Send("GET", "/hello.txt");
@@ -42,6 +44,7 @@ namespace Velbezo.Tests
                 Assert.Equal("789", Body(response));
 
                 Assert.Equal(HttpStatusCode.BadRequest, server.Send("GET", "/missing.txt").StatusCode);
+                Assert.Equal(HttpStatusCode.BadRequest, server.Send("GET", "/page.odd").StatusCode);
             }
         }
 
@@ -117,12 +120,14 @@ namespace Velbezo.Tests
                     "$text = \"$in->{header}{'x-test'} $in->{path} \" . decode_base64($in->{body});\n" +
                     "$out = encode_json({ code => 202, body => encode_base64($text, '') });\n" +
                     "print pack('V', length $out), $out;\n");
-                Process.Start("chmod", "+x " + program).WaitForExit();
+                string broken = server.File("broken.run", "#!/usr/bin/perl\n$| = 1; print pack('V', 3), 'bad'; sleep 5;\n");
+                Process.Start("chmod", "+x " + program + " " + broken).WaitForExit();
                 server.Start();
 
                 var response = server.Send("POST", "/echo.run", "payload", "X-Test", "yes");
                 Assert.Equal(HttpStatusCode.Accepted, response.StatusCode);
                 Assert.Equal("yes " + program + " payload", Body(response));
+                Assert.Equal(HttpStatusCode.BadRequest, server.Send("GET", "/broken.run").StatusCode);
             }
         }
 
