@@ -5,7 +5,6 @@ using System.Net.Http;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
-using Velbezo;
 using Xunit;
 
 // The server keeps static state and reads the current folder: the tests run one at a time.
@@ -35,13 +34,12 @@ namespace Velbezo.Tests
             Environment.CurrentDirectory = Dir;
         }
 
-        public TestServer Start()
+        public void Start()
         {
             WriteConfig();
             core = Core.Instance = new Core();
             core.Start();
             WaitFor(Port);
-            return this;
         }
 
         public void WriteConfig()
