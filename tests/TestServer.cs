@@ -44,7 +44,12 @@ namespace Velbezo.Tests
 
         public void WriteConfig()
         {
-            Serializer.Serialize<SystemData>("httpd-config.xml", Data);
+            // A reload may be reading the file at this moment: try again.
+            for (int i = 0; ; i++)
+            {
+                try { Serializer.Serialize<SystemData>("httpd-config.xml", Data); return; }
+                catch (IOException) when (i < 20) { Thread.Sleep(100); }
+            }
         }
 
         public string File(string relative, string text)
