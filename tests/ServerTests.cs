@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using Microsoft.CSharp;
@@ -277,6 +278,10 @@ namespace Velbezo.Tests
                     catch (AggregateException) { }
                 }
                 Assert.Equal("hello", body);
+
+                // Only the ports of the new config listen, and a try on the old one leaves the new one serving.
+                Assert.Throws<SocketException>(() => new TcpClient("127.0.0.1", server.Port).Dispose());
+                Assert.Equal("hello", Body(Send(port, "GET", "/hello.txt")));
             }
         }
 

@@ -61,6 +61,7 @@ namespace Velbezo
             apps = systemdata.FolderList;
 
             // HttpListenerにプレフィックスを登録する
+            listener.Prefixes.Clear();
             foreach (HostInfo item in systemdata.HostList)
             {
                 if (item.enable)
@@ -130,7 +131,8 @@ namespace Velbezo
 
         public void Stop()
         {
-            ListenerStop();
+            lock (listener)
+                ListenerStop();
         }
 
         public void ListenerStart()
