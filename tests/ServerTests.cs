@@ -37,9 +37,16 @@ namespace Velbezo.Tests
                 string etag = response.Headers.GetValues("etag").Single();
                 Assert.Equal(HttpStatusCode.NotModified, server.Send("GET", "/hello.txt", null, "If-None-Match", etag).StatusCode);
 
-                response = server.Send("GET", "/digits.txt", null, "Range", "bytes=2-4");
-                Assert.Equal(HttpStatusCode.PartialContent, response.StatusCode);
-                Assert.Equal("234", Body(response));
+                // HttpClient stops at Content-Length: read the raw answer to the end of the stream.
+                string raw;
+                using (var client = new TcpClient("127.0.0.1", server.Port))
+                {
+                    byte[] request = Encoding.ASCII.GetBytes("GET /digits.txt HTTP/1.0\r\nHost: 127.0.0.1\r\nRange: bytes=2-4\r\n\r\n");
+                    client.GetStream().Write(request, 0, request.Length);
+                    raw = new StreamReader(client.GetStream()).ReadToEnd();
+                }
+                Assert.Contains(" 206 ", raw.Split('\n')[0]);
+                Assert.Equal("234", raw.Substring(raw.IndexOf("\r\n\r\n") + 4));
                 response = server.Send("GET", "/digits.txt", null, "Range", "bytes=-3");
                 Assert.Equal(HttpStatusCode.PartialContent, response.StatusCode);
                 Assert.Equal("789", Body(response));

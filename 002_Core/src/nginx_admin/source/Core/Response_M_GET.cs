@@ -354,12 +354,13 @@ namespace Velbezo
 						byte[] buff = new byte[buffsize];
 						strm.Seek(from, SeekOrigin.Begin);
 						while (true) {
-							int readl = strm.Read(buff, 0, buff.Length);
+							int readl = strm.Read(buff, 0, (int)Math.Min(buff.Length, length));
 							if (readl == 0) {
 								break;
 							}
 							cn.ostrm.Write(buff, 0, readl);
 							cn.progress += readl;
+							length -= readl;
 						}
 					}
 					cn.ostrm.Flush();
