@@ -249,18 +249,22 @@ namespace Velbezo.Tests
             {
                 server.File("hello.txt", "hello");
                 server.Start();
-                server.Send("GET", "/hello.txt?x=1");
+                // Requests that end together each get their line.
+                var lines = Enumerable.Range(0, 20).Select(n => "\tGET\t/hello.txt?x=" + n + "\t200\t").ToArray();
+                var threads = Enumerable.Range(0, 20).Select(n => new Thread(() => server.Send("GET", "/hello.txt?x=" + n))).ToList();
+                threads.ForEach(thread => thread.Start());
+                threads.ForEach(thread => thread.Join());
 
                 // The line is written after the answer has gone out.
                 string log = Path.Combine(server.Dir, "log", DateTime.Now.ToString("yyMMdd") + ".log");
-                string line = "\tGET\t/hello.txt?x=1\t200\t", text = "";
-                for (int i = 0; i < 50 && !text.Contains(line); i++)
+                string text = "";
+                for (int i = 0; i < 50 && !lines.All(text.Contains); i++)
                 {
                     Thread.Sleep(100);
                     if (File.Exists(log))
                         text = File.ReadAllText(log);
                 }
-                Assert.Contains(line, text);
+                Assert.All(lines, line => Assert.Contains(line, text));
             }
         }
 

@@ -23,6 +23,7 @@ namespace Velbezo
         HttpListener listener = new HttpListener();
         AssemblyLoader asmloader = new AssemblyLoader();
         SemaphoreSlim smph = new SemaphoreSlim(1);
+        object logLock = new object();
 
         public event ConnectEventHandler onConnect;
 
@@ -120,8 +121,9 @@ namespace Velbezo
 
             System.IO.Directory.CreateDirectory("./log");
             // 日付のログファイルを作っていく
-            using (StreamWriter wrt = new StreamWriter(new FileStream("./log/" + System.DateTime.Now.ToString("yyMMdd") + ".log", FileMode.Append, FileAccess.Write, FileShare.Read)))
-                wrt.WriteLine("{0}\t{1}\t{2}\t{3}\t{4}\t{5}\t{6}\t{7}", now, elapse, method, request, status, realm, rmaddr, hstnm);
+            lock (logLock)
+                using (StreamWriter wrt = new StreamWriter(new FileStream("./log/" + System.DateTime.Now.ToString("yyMMdd") + ".log", FileMode.Append, FileAccess.Write, FileShare.Read)))
+                    wrt.WriteLine("{0}\t{1}\t{2}\t{3}\t{4}\t{5}\t{6}\t{7}", now, elapse, method, request, status, realm, rmaddr, hstnm);
         }
 
         public void Start()
