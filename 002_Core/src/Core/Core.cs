@@ -159,6 +159,9 @@ namespace Velbezo
             string[] url_Query = req.RawUrl.Split(@"?".ToCharArray(), 2);
             string url = url_Query[0];
             string path = root + url.Replace('/', Path.DirectorySeparatorChar);
+            // ルートフォルダの外を指すパスは受け付けない
+            if (!Path.GetFullPath(path).StartsWith(root + Path.DirectorySeparatorChar))
+                return AuthenticationSchemes.None;
             string CGIArg = url_Query.Length == 2 ? url_Query[1] : null;
             FileInfo fi = new FileInfo(path);
             string folderpath = fi.DirectoryName;
@@ -172,7 +175,9 @@ namespace Velbezo
             if (req.Headers["Authorization"] != null)
             {
                 Authorization = req.Headers["Authorization"].Split(@" ".ToCharArray());
-                var plaintext = System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(Authorization[1]));
+                string plaintext;
+                try { plaintext = System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(Authorization[1])); }
+                catch (Exception) { return AuthenticationSchemes.None; }
                 return plaintext == folder2.password ? AuthenticationSchemes.Basic : AuthenticationSchemes.None;
             }
             return AuthenticationSchemes.Basic;
@@ -246,6 +251,9 @@ namespace Velbezo
                 string[] url_Query = info.req.RawUrl.Split(@"?".ToCharArray(), 2);
                 info.url = url_Query[0];
                 info.path = info.root + info.url.Replace('/', Path.DirectorySeparatorChar);
+                // Realmが拒否したリクエスト(MonoのHttpListenerはNoneでも通す)とルートフォルダの外は扱わない
+                if (Realm(c.Request) == AuthenticationSchemes.None || !Path.GetFullPath(info.path).StartsWith(info.root + Path.DirectorySeparatorChar))
+                    throw new UnauthorizedAccessException(info.url);
                 info.cgiArg = url_Query.Length == 2 ? url_Query[1] : null;
                 FileInfo fi = new FileInfo(info.path);
                 info.fileName = fi.Name;
@@ -261,7 +269,7 @@ namespace Velbezo
                     info.proxy.port = proxy.port;
                     info.proxy.folder = proxy.folder;
                     string realFolder = inherit_folder.Last().path.Replace(inherit_folder.First().path, "").TrimEnd(Path.DirectorySeparatorChar).Replace(Path.DirectorySeparatorChar, '/');
-                    info.proxy.url = c.Request.RawUrl.Replace(realFolder, "");
+                    info.proxy.url = realFolder == "" ? c.Request.RawUrl : c.Request.RawUrl.Replace(realFolder, "");
                 }
                 info.res.SendChunked = false;
                 info.res.KeepAlive = false;
@@ -276,7 +284,7 @@ namespace Velbezo
                 }
                 stream.WriteLine();
 
-                string remoteaddr = c.Request.RemoteEndPoint.ToString().Split(':')[0];
+                string remoteaddr = c.Request.RemoteEndPoint.Address.ToString();
                 // プラグイン挿入列の一番手をコールする
                 foreach (var action in onConnect.GetInvocationList())
                 {
@@ -310,6 +318,13 @@ namespace Velbezo
             catch (Exception ex)
             {
                 if (debug) Console.WriteLine("RequestProc:{0} [{1}]", ex.Message, c.Request.RawUrl);
+                // 応答を返せる間はエラーを返して閉じる
+                try
+                {
+                    c.Response.StatusCode = ex is UnauthorizedAccessException ? 403 : 500;
+                    c.Response.Close();
+                }
+                catch (Exception) { c.Response.Abort(); }
             }
         }
 

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Linq;
 using System.Collections.Generic;
 
@@ -21,7 +22,7 @@ namespace Velbezo
         // 属性は重複あり、重複元の下位Listが優先
         public static IEnumerable<Folder> InheritFolder(IList<Folder> apps, string path)
         {
-            return apps.Where(x => path.ToLower().Contains(x.path.ToLower())).OrderBy(x => x.path.Length);
+            return apps.Where(x => path.ToLower().StartsWith(x.path.ToLower().TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar)).OrderBy(x => x.path.Length);
         }
     }
 }
