@@ -9,8 +9,8 @@ namespace Velbezo
             try {
                 var hdr = cn.res.Headers;
                 hdr["response"] = "HTTP/1.1 200 OK";
-                hdr["Date"] = DateTime.Now.ToString("R");
-                hdr["Connection"] = "Velbezo/9.0";
+                hdr["Date"] = DateTime.UtcNow.ToString("R");
+                hdr["Connection"] = "close";
                 hdr["DAV"] = "1, 2";
                 hdr["Allow"] = "OPTIONS, TRACE, GET, HEAD, POST, PROPFIND";
                 hdr["HeaderEnd"] = "CRLF";
@@ -19,8 +19,9 @@ namespace Velbezo
                 cn.ostrm.Flush();
                 return 200;
             }
-            catch (Exception) {
-                return 403;
+            catch (Exception e) {
+                if (Core.debug) Console.WriteLine("OPTIONS:{0}", e.Message);
+                return cn.res.StatusCode = 500;
             }
         }
     }

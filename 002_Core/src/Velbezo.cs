@@ -92,6 +92,7 @@ namespace Velbezo
 
                 if (responseXml == null)
                 {
+                    cn.res.StatusCode = 404;
                     Util.PrintHtml(cn.ostrm, "HTTP/1.1 404 Object Not Found", null);
 
 
@@ -102,7 +103,7 @@ namespace Velbezo
 
                 
 
-                resp["date"] = DateTime.Now.ToString("R");
+                resp["date"] = DateTime.UtcNow.ToString("R");
                 resp["Request"] = "close";
 
                 resp["DAV"] = "1, 2";
@@ -197,9 +198,9 @@ namespace Velbezo
                                         System.IO.FileAttributes.Directory
                                             ? "0"
                                             : new FileInfo(a.fi.FullName).Length.ToString())),
-                                    new XElement(D + "creationdate", a.fi.CreationTime.ToString("s") + "Z"),
-                                    new XElement(D + "getlastmodified", a.fi.LastWriteTime.ToString("r")),
-                                    new XElement(D + "lastaccessed", a.fi.LastAccessTime.ToString("r"))))))
+                                    new XElement(D + "creationdate", a.fi.CreationTimeUtc.ToString("s") + "Z"),
+                                    new XElement(D + "getlastmodified", a.fi.LastWriteTimeUtc.ToString("r")),
+                                    new XElement(D + "lastaccessed", a.fi.LastAccessTimeUtc.ToString("r"))))))
                         );
                 }
                 w.WriteLine(xml);
@@ -282,9 +283,9 @@ namespace Velbezo
                                         System.IO.FileAttributes.Directory
                                             ? "0"
                                             : new FileInfo(a.fi.FullName).Length.ToString())),
-                                    new XElement(D + "creationdate", a.fi.CreationTime.ToString("s") + "Z"),
-                                    new XElement(D + "getlastmodified", a.fi.LastWriteTime.ToString("r")),
-                                    new XElement(D + "lastaccessed", a.fi.LastAccessTime.ToString("r"))))))
+                                    new XElement(D + "creationdate", a.fi.CreationTimeUtc.ToString("s") + "Z"),
+                                    new XElement(D + "getlastmodified", a.fi.LastWriteTimeUtc.ToString("r")),
+                                    new XElement(D + "lastaccessed", a.fi.LastAccessTimeUtc.ToString("r"))))))
                         );
                 }
                 w.WriteLine(xml);
@@ -310,8 +311,16 @@ namespace Velbezo
         {
             try
             {
+                if (!cn.attr.Contains("write"))
+                {
+                    return cn.res.StatusCode = 403;
+                }
+
                 String[] nmsp;
-                ReadXml(cn, out nmsp);
+                if (!ReadXml(cn, out nmsp))
+                {
+                    return cn.res.StatusCode = 400;
+                }
                 WebHeaderCollection resp = cn.res.Headers;
 
                 byte[] responseXml = CreateXml(cn, nmsp);
@@ -342,8 +351,8 @@ namespace Velbezo
                 int length = (int)cn.req.ContentLength64;
 
                 MemoryStream ms = new MemoryStream();
-                byte[] receivedBytes = new byte[length];
-                int receivedLength = cn.istrm.Read(receivedBytes, 0, receivedBytes.Length);
+                byte[] receivedBytes = new BinaryReader(cn.istrm).ReadBytes(length);
+                int receivedLength = receivedBytes.Length;
                 ms.Write(receivedBytes, 0, receivedLength);
 
                 string xmlStr = Encoding.UTF8.GetString(receivedBytes);
@@ -384,18 +393,18 @@ namespace Velbezo
                                     //Windows
                                 case "Win32CreationTime":
                                     DateTime dt = DateTime.ParseExact(reader.ReadString(), "r", System.Globalization.CultureInfo.CurrentCulture);
-                                    fi.CreationTime = dt;
+                                    fi.CreationTimeUtc = dt;
 
                                     break;
                                 case "Win32LastModifiedTime":
-                                    fi.LastWriteTime = DateTime.ParseExact(reader.ReadString(), "r", System.Globalization.CultureInfo.CurrentCulture);
+                                    fi.LastWriteTimeUtc = DateTime.ParseExact(reader.ReadString(), "r", System.Globalization.CultureInfo.CurrentCulture);
                                     break;
 
                                 case "Win32LastAccessTime":
-                                    fi.LastAccessTime = DateTime.ParseExact(reader.ReadString(), "r", System.Globalization.CultureInfo.CurrentCulture);
+                                    fi.LastAccessTimeUtc = DateTime.ParseExact(reader.ReadString(), "r", System.Globalization.CultureInfo.CurrentCulture);
                                     break;
                                 case "Win32FileAttributes":
-                                    int attr = (int.Parse(reader.ReadString()));
+                                    int attr = (int.Parse(reader.ReadString(), System.Globalization.NumberStyles.HexNumber));
                                     fi.Attributes = (System.IO.FileAttributes)attr;
                                     break;
                             }
@@ -490,6 +499,11 @@ namespace Velbezo
         {
             try
             {
+                if (!cn.attr.Contains("write"))
+                {
+                    return cn.res.StatusCode = 403;
+                }
+
                 FileInfo fi = new FileInfo(cn.path);
                 if (fi.Exists)
                 {
@@ -533,17 +547,24 @@ namespace Velbezo
 
                 string newpath = "/" + String.Join("/", ss, 3, ss.Length - 3);
                 Console.WriteLine("Move:{0}", newpath);
+                // The destination stays inside the root, and both folders allow writing
+                string dest = Path.GetFullPath(cn.root + newpath);
+                if (!cn.attr.Contains("write") || !dest.StartsWith(cn.root + Path.DirectorySeparatorChar)
+                    || !Folder.InheritFolder(Core.apps, new FileInfo(dest).DirectoryName + Path.DirectorySeparatorChar).Last().attr.Contains("write"))
+                {
+                    return cn.res.StatusCode = 403;
+                }
                 FileInfo fi = new FileInfo(cn.path);
                 if (fi.Exists)
                 {
-                    fi.MoveTo(cn.root + newpath);
+                    fi.MoveTo(dest);
                     cn.res.StatusCode = 201;
                     cn.ostrm.Flush();
                 }
                 else
                 {
                     string sp = cn.path.TrimEnd(Path.DirectorySeparatorChar);
-                    System.IO.Directory.Move(sp, cn.root + newpath.TrimEnd('/'));
+                    System.IO.Directory.Move(sp, dest.TrimEnd(Path.DirectorySeparatorChar));
 
                     cn.res.StatusCode = 201;
                     cn.ostrm.Flush();
@@ -574,11 +595,18 @@ namespace Velbezo
 
                 string newpath = "/" + String.Join("/", ss, 3, ss.Length - 3);
                 Console.WriteLine("Copy:{0}", newpath);
-                bool depth = (cn.req.Headers["depth"].ToLower() == "infinity");
+                bool depth = ((cn.req.Headers["depth"] ?? "infinity").ToLower() == "infinity");
                 bool overwrite=false;
-                if (cn.req.Headers["overwrite"].ToLower()=="t")
+                if ((cn.req.Headers["overwrite"] ?? "T").ToLower()=="t")
                 {
                     overwrite = true;
+                }
+                // The destination stays inside the root, in a folder that allows writing
+                string dest = Path.GetFullPath(cn.root + newpath);
+                if (!dest.StartsWith(cn.root + Path.DirectorySeparatorChar)
+                    || !Folder.InheritFolder(Core.apps, new FileInfo(dest).DirectoryName + Path.DirectorySeparatorChar).Last().attr.Contains("write"))
+                {
+                    return cn.res.StatusCode = 403;
                 }
 
                 FileInfo fi = new FileInfo(cn.path);
@@ -586,11 +614,11 @@ namespace Velbezo
                 {
 
                         string sp = cn.path.TrimEnd(Path.DirectorySeparatorChar);
-                        FileSystem.CopyDirectory(sp, (cn.root + newpath.TrimEnd('/')),overwrite);
+                        FileSystem.CopyDirectory(sp, dest.TrimEnd(Path.DirectorySeparatorChar),overwrite);
                 }
                 else
                 {
-                    FileSystem.CopyFile(cn.path, cn.root + newpath);                        
+                    FileSystem.CopyFile(cn.path, dest, overwrite);                        
                 }
                 cn.res.StatusCode = 201;
                 cn.ostrm.Flush();
@@ -643,6 +671,12 @@ namespace Velbezo
                             fs.Write(receivedBytes, 0, rl);
                             if (read >= clen) break;
                         }
+                    }
+                    // A body cut short leaves the old file as it was
+                    if (new FileInfo(tp).Length < clen)
+                    {
+                        System.IO.File.Delete(tp);
+                        throw new EndOfStreamException();
                     }
                     System.IO.File.Delete(path);
                     System.IO.File.Move(tp, path);

@@ -26,9 +26,9 @@ namespace Microsoft.VisualBasic.FileIO
             Directory.Delete(directory, true);
         }
 
-        public static void CopyFile(string sourceFileName, string destinationFileName)
+        public static void CopyFile(string sourceFileName, string destinationFileName, bool overwrite)
         {
-            File.Copy(sourceFileName, destinationFileName, false);
+            File.Copy(sourceFileName, destinationFileName, overwrite);
         }
 
         public static void CopyDirectory(string sourceDirectoryName, string destinationDirectoryName, bool overwrite)
