@@ -76,7 +76,7 @@ namespace Velbezo
                 } while( len >= 10000);
 
                 ms.Position = 0;
-                byte[] hdata = new byte[1500];
+                byte[] hdata = new byte[ms.Length];
                 ms.Read(hdata, 0, hdata.Length);
                 string s = Encoding.UTF8.GetString(hdata);
                 int pos = s.IndexOf("\r\n\r\n");
@@ -187,7 +187,8 @@ namespace Velbezo
                         // data[0] case insensitive
                         if(data.Length > 1) {
                             data[1] = data[1].Trim();
-                            hdr.Add(data[0], data[1]);
+                            // a repeated header (set-cookie) keeps each value, one a line
+                            hdr[data[0]] = hdr.ContainsKey(data[0]) ? hdr[data[0]] + "\n" + data[1] : data[1];
                         }
                     }
                 }
@@ -220,11 +221,11 @@ namespace Velbezo
         }
         public static NullDictionary<string, string> GetHttpArgs(string argstr)
         {
-            string[] urlargsarray = HttpUtility.UrlDecode(argstr).Split(new char[1] {'&'});
+            string[] urlargsarray = argstr.Split(new char[1] {'&'});
             NullDictionary<string, string> hdr = new NullDictionary<string, string>();
             foreach(string ss in urlargsarray) {
-                string[] st = ss.Split('=');
-                hdr.Add(st[0], st[1]);
+                string[] st = ss.Split(new char[1] {'='}, 2);
+                hdr[HttpUtility.UrlDecode(st[0])] = st.Length > 1 ? HttpUtility.UrlDecode(st[1]) : "";
             }
             return hdr;
         }
@@ -236,7 +237,7 @@ namespace Velbezo
             foreach(KeyValuePair<string, string> pair in hdr) {
                 if(pair.Key == "response") continue;
                 if(pair.Value == "") continue;
-                hdrs.AppendFormat(string.Format("{0}: {1}\r\n", pair.Key, pair.Value));
+                hdrs.AppendFormat("{0}: {1}\r\n", pair.Key, pair.Value);
             }
             hdrs.AppendLine();
             return Encoding.UTF8.GetBytes(hdrs.ToString());
@@ -266,6 +267,10 @@ namespace Velbezo
                 byte[] hdrb = MakeHeader(hdr);
                 MemoryStream ms = new MemoryStream(hdrb);
                 ms.WriteTo(stream);
+                if(body != null) {
+                    byte[] bodyb = Encoding.UTF8.GetBytes(body);
+                    stream.Write(bodyb, 0, bodyb.Length);
+                }
                 stream.Flush();
             }
             catch(Exception) {}

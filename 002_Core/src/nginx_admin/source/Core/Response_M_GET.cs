@@ -51,12 +51,10 @@ namespace Velbezo
 				}
 				cn.header["user-agent"] = "";
 
-				env.Add("REQUEST_METHOD", cn.req.HttpMethod);
+				env["REQUEST_METHOD"] = cn.req.HttpMethod;
 				env.Add("QUERY_STRING", cn.cgiArg);
 				env.Add("HTTP_COOKIE", cn.header["cookie"]);
-				string[] endpoint = cn.req.RemoteEndPoint.ToString().Split(':');
-				string.Join(":", endpoint, 0, endpoint.Length - 1);
-				env.Add("REMOTE_ADDR", cn.req.RemoteEndPoint.ToString());
+				env.Add("REMOTE_ADDR", cn.req.RemoteEndPoint.Address.ToString());
 				env.Add("HTTPD_DIR", Environment.CurrentDirectory);
 				env.Add("if-none-match", cn.header["if-none-match"]);
 			} catch (Exception e) {
@@ -177,7 +175,9 @@ namespace Velbezo
 					return 403;
 				}
 				foreach (var key in fields) {
-					cn.res.AppendHeader(key.Key, key.Value);
+					foreach (string value in key.Value.Split('\n')) {
+						cn.res.AppendHeader(key.Key, value);
+					}
 				}
 				byte[] buff1 = new byte[buffsize];
 				//
@@ -336,16 +336,18 @@ namespace Velbezo
 						to = long.Parse(r[1].Trim());
 					} 
 					if (r[0] != "") {
+						to = Math.Min(to, info.Length - 1);
 						length = to - from + 1;
 					} else {
-						from = info.Length - to;
-						length = to;
+						from = Math.Max(info.Length - to, 0);
+						length = info.Length - from;
+						to = info.Length - 1;
 					}
 
 					cn.res.StatusCode = 206;
 					cn.res.Headers.Add("etag",etag);
 					cn.res.Headers.Add("accept-ranges", "bytes");
-					cn.res.Headers.Add("content-range",string.Format("bytes {0}-{1}/{2}",r[0],r[1],info.Length));
+					cn.res.Headers.Add("content-range",string.Format("bytes {0}-{1}/{2}",from,to,info.Length));
 					cn.res.ContentLength64 = length;
 					cn.res.ContentType = cn.MIME;
 					cn.fileSize = length;
@@ -440,7 +442,8 @@ namespace Velbezo
 				WebClient proxy = new WebClient();
 				MemoryStream body = new MemoryStream();
 				InputToMemory(cn).WriteTo(body);
-				byte[] resbody = null;
+				byte[] resbody = new byte[0];
+				WebHeaderCollection resheaders = new WebHeaderCollection();
 				/*
 				 * とりあえず、ステータスコードは正常
 				 */
@@ -452,25 +455,37 @@ namespace Velbezo
 					} else {
 						resbody = proxy.UploadData(new Uri(path), cn.req.HttpMethod, body.ToArray());
 					}
+					resheaders = proxy.ResponseHeaders;
 				} catch (WebException e) {
 					//
 					// プロトコルエラーはここできます。
 					//
 					if (e.Status == WebExceptionStatus.ProtocolError) {
-						var res = (HttpWebResponse)e.Response;
-						Console.WriteLine(res.ResponseUri);
-						Console.WriteLine("{0}: {1}", res_statuscode = (int)res.StatusCode, res_statusdescription = res.StatusDescription);
+						using (var res = (HttpWebResponse)e.Response) {
+							Console.WriteLine(res.ResponseUri);
+							Console.WriteLine("{0}: {1}", res_statuscode = (int)res.StatusCode, res_statusdescription = res.StatusDescription);
+							//
+							// エラーの応答もそのまま返す
+							//
+							resheaders = res.Headers;
+							MemoryStream errbody = new MemoryStream();
+							res.GetResponseStream().CopyTo(errbody);
+							resbody = errbody.ToArray();
+						}
 					} else {
 						Console.WriteLine(e.Message);
+						res_statuscode = 502;
+						res_statusdescription = "Bad Gateway";
 					}
 				}
+				proxy.Dispose();
 				cn.res.StatusCode = res_statuscode;
 				cn.res.StatusDescription = res_statusdescription;
-				foreach (var key in proxy.ResponseHeaders.AllKeys) {
+				foreach (var key in resheaders.AllKeys) {
 					if (key.ToLower()== "content-length")
 						continue;
 					
-					cn.res.AppendHeader(key, proxy.ResponseHeaders[key]);
+					cn.res.AppendHeader(key, resheaders[key]);
 				}
 				cn.res.ContentLength64 = resbody.LongLength;
 				cn.res.AppendHeader("Access-Control-Allow-Origin", "*");
@@ -552,12 +567,11 @@ namespace Velbezo
 				proc.stdin.Write(jsonEncode, 0, jsonEncode.Length);
 				proc.stdin.Flush();
 
-				length = new byte[4];
-				proc.stdout.Read(length, 0,length.Length);
+				BinaryReader reader = new BinaryReader(proc.stdout);
+				length = reader.ReadBytes(4);
 				int len = BitConverter.ToInt32(length, 0);
 
-				byte[] responsedata =new byte[len];
-				proc.stdout.Read(responsedata, 0, responsedata.Length);
+				byte[] responsedata = reader.ReadBytes(len);
 				/*
 				 * レスポンスデータのロード
 				 */
