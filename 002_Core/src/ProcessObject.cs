@@ -88,9 +88,12 @@ namespace Velbezo
             op.path = path;
             op.file = file;
             op.arg = arg;
-            op.Start();
-            op.Wait();
+            if (!op.Start()) {
+                return null;
+            }
+            // read all the output before waiting: a full pipe would stop the program
             var text = op.p.StandardOutput.ReadToEnd();
+            op.Wait();
             op.Close();
             return text;
         }

@@ -33,7 +33,15 @@ namespace Velbezo
             }
 
             // クラスのリストを返す
-            return asm.GetTypes();
+            try {
+                return asm.GetTypes();
+            }
+            catch (ReflectionTypeLoadException ex) {
+                if (Core.debug) {
+                    Console.WriteLine("Assembly.GetTypes():{0}", ex.Message);
+                }
+                return null;
+            }
         }
 
         public void LoadAssembly(ICore core)
@@ -57,10 +65,15 @@ namespace Velbezo
                                 // リフレクションでインスタンスを生成
                                 try {
                                     object tmp = type.InvokeMember(null, BindingFlags.CreateInstance, null, null, null);
-                                    objlist.Add(tmp);
                                     type.InvokeMember("Load", BindingFlags.Instance | BindingFlags.Public | BindingFlags.InvokeMethod, null, tmp, new object[] { core });
+                                    objlist.Add(tmp);
+                                    break;
                                 }
-                                catch (Exception) { }
+                                catch (Exception ex) {
+                                    if (Core.debug) {
+                                        Console.WriteLine("{0}.Load():{1}", type.FullName, ex.Message);
+                                    }
+                                }
                             }
                         }
                     }
