@@ -37,10 +37,11 @@ namespace Velbezo
 
 			if (0 == args.Length)
 			{
-				RegistryKey key = Registry.LocalMachine.OpenSubKey("SYSTEM\\ControlSet001\\Services\\" + SvcName);
+				RegistryKey key = Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Services\\" + SvcName);
 				if (null != key)
 				{
 					string imagePath = (string)key.GetValue("ImagePath");
+					key.Close();
 					
 					string[] pathArray = imagePath.Trim(new char[] { '"' }).Split('\\');
 					imagePath = string.Join("\\", pathArray, 0, pathArray.Length - 1);
