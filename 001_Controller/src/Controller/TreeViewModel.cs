@@ -61,7 +61,9 @@ namespace Controller
             this.folder = fo;
             di = new DirectoryInfo(realpath);
 
-            DirectoryInfo[] children = di.GetDirectories();
+            DirectoryInfo[] children;
+            try { children = di.GetDirectories(); }
+            catch (UnauthorizedAccessException) { children = new DirectoryInfo[0]; }
             FolderModel f;
             foreach (DirectoryInfo d in children)
             {

@@ -94,12 +94,12 @@ namespace Controller
 
         void SvcUninstall()
         {
-            System.Diagnostics.Process process = System.Diagnostics.Process.Start("cmd.exe", "/c \"velbezo.exe /u\"");
+            System.Diagnostics.Process.Start("cmd.exe", "/c \"velbezo.exe /u\"").Dispose();
         }
 
         void SvcInstall()
         {
-            System.Diagnostics.Process process = System.Diagnostics.Process.Start("cmd.exe", "/c \"velbezo.exe /i\"");
+            System.Diagnostics.Process.Start("cmd.exe", "/c \"velbezo.exe /i\"").Dispose();
         }
 
         void InitWiz()
@@ -132,7 +132,7 @@ namespace Controller
             list.Add(new AcceptItem
             {
                 ext = ".txt",
-                mimetype = "text/html",
+                mimetype = "text/plain",
                 handler = "File"
             });
             list.Add(new AcceptItem

@@ -15,6 +15,10 @@ namespace Controller.Nav
 
         private void Button_Click_1(object sender, RoutedEventArgs e)
         {
+            if (InitialWiz.Instance.Data.folder == null)
+            {
+                return;
+            }
             InitialWiz.Instance.Next("page_folder");
         }
 

@@ -89,7 +89,13 @@ namespace Controller.View
         private void buttonDelete_Click(object sender, RoutedEventArgs e)
         {
             if (this.currentFolder == null) return;
-            this.rootFolder.Remove(this.currentFolder);
+            if (this.rootFolder.Remove(this.currentFolder))
+            {
+                string under = this.currentFolder.path.ToLower().TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+                foreach (string key in folders.Keys.Where(x => x.ToLower().StartsWith(under)).ToList())
+                    folders.Remove(key);
+                hosts.Remove(this.currentFolder.path);
+            }
             folders.Remove(this.currentFolder.path);
 
             treeview.ItemsSource = null;
@@ -220,7 +226,7 @@ namespace Controller.View
         {
             //サブディレクトリがpathの場合、サブディレクトリから見て上位のroot folderを見つける
             //includeはrootfolderあまりなのでlinqで実行している。
-            var lastfolder = folders.Where(x => fm.path.ToLower().Contains(x.Key.ToLower())).OrderBy(x => x.Key.Length).Last();
+            var lastfolder = folders.Where(x => (fm.path + Path.DirectorySeparatorChar).ToLower().StartsWith(x.Key.ToLower().TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar)).OrderBy(x => x.Key.Length).Last();
 
             var folder = lastfolder.Value;
             if (folder.path == fm.path)
