@@ -20,6 +20,7 @@ namespace Velbezo.Tests
         public readonly int Port;
         public readonly SystemData Data = new SystemData();
         readonly string previousDir = Environment.CurrentDirectory;
+        readonly string previousZone = Environment.GetEnvironmentVariable("TZ");
         Core core;
 
         public TestServer()
@@ -32,6 +33,9 @@ namespace Velbezo.Tests
             Data.HostList.Add(new HostInfo { enable = true, host = "127.0.0.1", port = Port.ToString(), path = Root });
             Data.AcceptList.Add(new AcceptItem { ext = ".txt", mimetype = "text/plain", handler = "File" });
             Environment.CurrentDirectory = Dir;
+            // The server runs in a zone other than UTC.
+            Environment.SetEnvironmentVariable("TZ", "Asia/Tokyo");
+            TimeZoneInfo.ClearCachedData();
         }
 
         public void Start()
@@ -78,6 +82,18 @@ namespace Velbezo.Tests
             return response;
         }
 
+        // The raw answer, read to the end of the stream, to a request whose sending side is then closed.
+        public string Raw(string request)
+        {
+            using (var client = new TcpClient("127.0.0.1", Port))
+            {
+                byte[] bytes = Encoding.ASCII.GetBytes(request);
+                client.GetStream().Write(bytes, 0, bytes.Length);
+                client.Client.Shutdown(SocketShutdown.Send);
+                return new StreamReader(client.GetStream()).ReadToEnd();
+            }
+        }
+
         public static string Body(HttpResponseMessage response)
         {
             return response.Content.ReadAsStringAsync().Result;
@@ -114,6 +130,8 @@ namespace Velbezo.Tests
             if (core != null)
                 core.Stop();
             Environment.CurrentDirectory = previousDir;
+            Environment.SetEnvironmentVariable("TZ", previousZone);
+            TimeZoneInfo.ClearCachedData();
             try { Directory.Delete(Dir, true); } catch (IOException) { }
         }
     }
