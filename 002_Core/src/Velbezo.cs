@@ -547,10 +547,8 @@ namespace Velbezo
 
                 string newpath = "/" + String.Join("/", ss, 3, ss.Length - 3);
                 Console.WriteLine("Move:{0}", newpath);
-                // The destination stays inside the root, and both folders allow writing
-                string dest = Path.GetFullPath(cn.root + newpath);
-                if (!cn.attr.Contains("write") || !dest.StartsWith(cn.root + Path.DirectorySeparatorChar)
-                    || !Folder.InheritFolder(Core.apps, new FileInfo(dest).DirectoryName + Path.DirectorySeparatorChar).Last().attr.Contains("write"))
+                string dest = Util.WritableDestination(cn, newpath);
+                if (!cn.attr.Contains("write") || dest == null)
                 {
                     return cn.res.StatusCode = 403;
                 }
@@ -601,10 +599,8 @@ namespace Velbezo
                 {
                     overwrite = true;
                 }
-                // The destination stays inside the root, in a folder that allows writing
-                string dest = Path.GetFullPath(cn.root + newpath);
-                if (!dest.StartsWith(cn.root + Path.DirectorySeparatorChar)
-                    || !Folder.InheritFolder(Core.apps, new FileInfo(dest).DirectoryName + Path.DirectorySeparatorChar).Last().attr.Contains("write"))
+                string dest = Util.WritableDestination(cn, newpath);
+                if (dest == null)
                 {
                     return cn.res.StatusCode = 403;
                 }

@@ -3,6 +3,7 @@ namespace Velbezo
     using System;
     using System.Collections.Generic;
     using System.IO;
+    using System.Linq;
     using System.Net.Sockets;
     using System.Text;
     using System.Text.RegularExpressions;
@@ -241,6 +242,15 @@ namespace Velbezo
             }
             hdrs.AppendLine();
             return Encoding.UTF8.GetBytes(hdrs.ToString());
+        }
+
+        // The full path of a WebDAV destination, when it stays inside the root in a folder that allows writing; else null
+        public static string WritableDestination(UrlInfo cn, string newpath)
+        {
+            string dest = Path.GetFullPath(cn.root + newpath);
+            if(!dest.StartsWith(cn.root + Path.DirectorySeparatorChar)) return null;
+            if(!Folder.InheritFolder(Core.apps, new FileInfo(dest).DirectoryName + Path.DirectorySeparatorChar).Last().attr.Contains("write")) return null;
+            return dest;
         }
 
         public static string GetValue(string s, Dictionary<string, string> hdr)
