@@ -74,7 +74,7 @@ namespace Velbezo
                     byte[] rdata = new byte[10000];
                     len = strm.Read(rdata, 0, rdata.Length);
                     ms.Write(rdata, 0, len);
-                } while( len >= 10000);
+                } while( len >= 10000 || (len > 0 && Encoding.UTF8.GetString(ms.ToArray()).IndexOf("\r\n\r\n") < 0));
 
                 ms.Position = 0;
                 byte[] hdata = new byte[ms.Length];
