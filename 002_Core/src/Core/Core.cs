@@ -251,8 +251,8 @@ namespace Velbezo
                 string[] url_Query = info.req.RawUrl.Split(@"?".ToCharArray(), 2);
                 info.url = url_Query[0];
                 info.path = info.root + info.url.Replace('/', Path.DirectorySeparatorChar);
-                // Realmが拒否したリクエスト(MonoのHttpListenerはNoneでも通す)とルートフォルダの外は扱わない
-                if (Realm(c.Request) == AuthenticationSchemes.None || !Path.GetFullPath(info.path).StartsWith(info.root + Path.DirectorySeparatorChar))
+                // Realmが拒否したリクエスト(ルートフォルダの外を含む。MonoのHttpListenerはNoneでも通す)は扱わない
+                if (Realm(c.Request) == AuthenticationSchemes.None)
                     throw new UnauthorizedAccessException(info.url);
                 info.cgiArg = url_Query.Length == 2 ? url_Query[1] : null;
                 FileInfo fi = new FileInfo(info.path);
