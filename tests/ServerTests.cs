@@ -110,6 +110,13 @@ namespace Velbezo.Tests
                 Assert.Equal("GET [a=1&b=2] [] 127.0.0.1", Body(response));
                 Assert.Equal(new[] { "a=1", "b=2" }, response.Headers.GetValues("Set-Cookie"));
                 Assert.Equal("POST [] [x=5] 127.0.0.1", Body(server.Send("POST", "/echo.pl", "x=5")));
+
+                // Each CGI request has its line in the access log.
+                var lines = Enumerable.Range(0, 20).Select(n => "\tGET\t/echo.pl?n=" + n + "\t200\t").ToArray();
+                for (int n = 0; n < 20; n++)
+                    server.Send("GET", "/echo.pl?n=" + n);
+                string text = server.Log(lines);
+                Assert.All(lines, line => Assert.Contains(line, text));
             }
         }
 
@@ -305,15 +312,7 @@ namespace Velbezo.Tests
                 threads.ForEach(thread => thread.Start());
                 threads.ForEach(thread => thread.Join());
 
-                // The line is written after the answer has gone out.
-                string log = Path.Combine(server.Dir, "log", DateTime.Now.ToString("yyMMdd") + ".log");
-                string text = "";
-                for (int i = 0; i < 50 && !lines.All(text.Contains); i++)
-                {
-                    Thread.Sleep(100);
-                    if (File.Exists(log))
-                        text = File.ReadAllText(log);
-                }
+                string text = server.Log(lines);
                 Assert.All(lines, line => Assert.Contains(line, text));
             }
         }

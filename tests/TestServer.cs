@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
@@ -92,6 +93,20 @@ namespace Velbezo.Tests
                 client.Client.Shutdown(SocketShutdown.Send);
                 return new StreamReader(client.GetStream()).ReadToEnd();
             }
+        }
+
+        // The access log, once it holds all the lines or after five seconds: a line is written after the answer has gone out.
+        public string Log(string[] lines)
+        {
+            string log = Path.Combine(Dir, "log", DateTime.Now.ToString("yyMMdd") + ".log");
+            string text = "";
+            for (int i = 0; i < 50 && !lines.All(text.Contains); i++)
+            {
+                Thread.Sleep(100);
+                if (System.IO.File.Exists(log))
+                    text = System.IO.File.ReadAllText(log);
+            }
+            return text;
         }
 
         public static string Body(HttpResponseMessage response)

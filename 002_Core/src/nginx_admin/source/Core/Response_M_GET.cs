@@ -195,6 +195,7 @@ namespace Velbezo
 				cn.res.ContentLength64 = outmemstream.Length;
 				outmemstream.WriteTo(cn.ostrm);
 				cn.ostrm.Flush();
+				proc.Wait();
 				return proc.ExitCode();
 			} catch (Exception e) {
 				if (Core.debug)
