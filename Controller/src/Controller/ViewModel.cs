@@ -8,7 +8,7 @@ using Velbezo;
 
 namespace Controller
 {
-    public class ViewModel : xdynvm
+    public class ViewModel : DynamicViewModelBase
     {
         public static MainWindow mainwindow;
         public static View.PathView pathview;

@@ -16,7 +16,7 @@ namespace Controller.Nav
             this.DataContext = vm;
         }
 
-        dynamic vm =new xdynvm();
+        dynamic vm =new DynamicViewModelBase();
         private void Button_Click_1(object sender, RoutedEventArgs e)
         {
             InitialWiz.InitData data = InitialWiz.Instance.Data;

@@ -6,7 +6,7 @@ using System.Dynamic;
 
 namespace DynamicViewModel
 {
-    public class xdynvm : DynamicObject, INotifyPropertyChanged
+    public class DynamicViewModelBase : DynamicObject, INotifyPropertyChanged
     {
         public event PropertyChangedEventHandler PropertyChanged;
         public void NotifyPropertyChanged(string info)
