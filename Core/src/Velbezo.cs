@@ -143,9 +143,9 @@ namespace Velbezo
                 var w = new StreamWriter(ms);
                 w.WriteLine("<?xml version=\"1.0\" encoding=\"utf-8\"?>");
 
-                FileInfo root001 = new FileInfo(cn.path);
+                FileInfo target = new FileInfo(cn.path);
 
-                if (!root001.Exists && (root001.Attributes & System.IO.FileAttributes.Directory) != System.IO.FileAttributes.Directory)
+                if (!target.Exists && (target.Attributes & System.IO.FileAttributes.Directory) != System.IO.FileAttributes.Directory)
                 {
                     return null;
                 }
@@ -228,9 +228,9 @@ namespace Velbezo
                 var w = new StreamWriter(ms);
                 w.WriteLine("<?xml version=\"1.0\" encoding=\"utf-8\"?>");
 
-                FileInfo root001 = new FileInfo(cn.path);
+                FileInfo target = new FileInfo(cn.path);
 
-                if (!root001.Exists && (root001.Attributes & System.IO.FileAttributes.Directory) != System.IO.FileAttributes.Directory)
+                if (!target.Exists && (target.Attributes & System.IO.FileAttributes.Directory) != System.IO.FileAttributes.Directory)
                 {
                     return null;
                 }

@@ -33,7 +33,7 @@ namespace Velbezo
 
 		private static void svcMain(string[] args)
 		{
-			PrintInfomation();
+			PrintInformation();
 
 			if (0 == args.Length)
 			{
@@ -133,7 +133,7 @@ namespace Velbezo
 			svcMain(args);
 		}
 
-		static private void PrintInfomation()
+		static private void PrintInformation()
 		{
 			Console.WriteLine("Velbezo.  HttpServer & Service [Version 10.0]");
 			Console.WriteLine("Copyright (c) Contoso.example 2008-2012");

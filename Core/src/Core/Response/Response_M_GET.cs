@@ -80,16 +80,16 @@ namespace Velbezo
 			MemoryStream inmemstream = new MemoryStream();
 
 			byte[] buff =new byte[buffsize];
-			long amout=0;
+			long amount=0;
 
-			while (amout < contentLength) {
+			while (amount < contentLength) {
 
 				int readl = cn.istrm.Read(buff, 0, buff.Length); ;
 				if (readl == 0) {
 					break;
 				}
 				inmemstream.Write(buff, 0, readl);
-				amout += readl;
+				amount += readl;
 			}
 
 			inmemstream.Position = 0;
@@ -154,12 +154,12 @@ namespace Velbezo
 					 */
 					if (inmemstream != null) {
 						byte[] buff = new byte[buffsize];
-						long amout = 0;
-						while (amout < inmemstream.Length) {
+						long amount = 0;
+						while (amount < inmemstream.Length) {
 							int len = inmemstream.Read(buff, 0, buff.Length);
 							proc.stdin.Write(buff, 0, len);
 							proc.stdin.Flush();
-							amout += len;
+							amount += len;
 						}
 						proc.stdin.Flush();
 						inmemstream.Close();
