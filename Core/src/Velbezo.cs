@@ -321,7 +321,6 @@ namespace Velbezo
                 {
                     return cn.res.StatusCode = 400;
                 }
-                WebHeaderCollection resp = cn.res.Headers;
 
                 byte[] responseXml = CreateXml(cn, nmsp);
                 cn.res.ContentType = "text/xml";
@@ -354,8 +353,6 @@ namespace Velbezo
                 byte[] receivedBytes = new BinaryReader(cn.istrm).ReadBytes(length);
                 int receivedLength = receivedBytes.Length;
                 ms.Write(receivedBytes, 0, receivedLength);
-
-                string xmlStr = Encoding.UTF8.GetString(receivedBytes);
 
                 ms.Seek(0, SeekOrigin.Begin);
 
@@ -472,8 +469,6 @@ namespace Velbezo
                 {
                     return cn.res.StatusCode = 403;
                 }
-
-                var f = new FileInfo(cn.path);
 
                 System.IO.Directory.CreateDirectory(cn.path);
 
@@ -639,8 +634,6 @@ namespace Velbezo
                 {
                     return cn.res.StatusCode = 403;
                 }
-
-                Dictionary<string, string> recvhead = new Dictionary<string, string>();
 
 
                 string path = cn.path;

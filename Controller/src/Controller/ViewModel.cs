@@ -63,7 +63,6 @@ namespace Controller
 
         bool MenuCommand_CanExecute(object param)
         {
-            var item = param as string;
             return true;
         }
 

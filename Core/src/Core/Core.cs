@@ -162,7 +162,6 @@ namespace Velbezo
             // ルートフォルダの外を指すパスは受け付けない
             if (!Path.GetFullPath(path).StartsWith(root + Path.DirectorySeparatorChar))
                 return AuthenticationSchemes.None;
-            string CGIArg = url_Query.Length == 2 ? url_Query[1] : null;
             FileInfo fi = new FileInfo(path);
             string folderpath = fi.DirectoryName;
 
@@ -192,7 +191,7 @@ namespace Velbezo
                 if (mod != null && !mod.IsStopped)
                 {
                     mod.Kill();
-                    ((dynamic)mod.etc).mmf.Dispose();
+                    mod.etc.mmf.Dispose();
                 }
             }
             fend = true;
@@ -207,7 +206,7 @@ namespace Velbezo
                 {
                     // リクエスト受付前にBasic認証の可否を判断する
                     HttpListenerContext context = listener.GetContext();
-                    new Thread(arg => RequestProc(((HttpListenerContext)arg))).Start(context);
+                    new Thread(arg => RequestProc((HttpListenerContext)arg)).Start(context);
                 }
             }
             catch (Exception ex)

@@ -23,7 +23,6 @@ namespace Velbezo
 		 */
 		string CGI_TEMP_FILE;
 		ProcessObject proc;
-		string SessionId;
 		Dictionary<string, string> GetEnvironment(UrlInfo cn)
 		{
 			Dictionary<string, string> env = new Dictionary<string, string>();
@@ -106,7 +105,6 @@ namespace Velbezo
 			string query = cn.path;
 			string arg = "";
 			FileInfo file = new FileInfo(cn.path);
-			string @extension = file.Extension.TrimStart('.');
 			proc = new ProcessObject();
 			proc.file = cn.accitem.program;
 			proc.arg = file.Name;
