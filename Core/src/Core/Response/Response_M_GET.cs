@@ -269,44 +269,44 @@ namespace Velbezo
 			}
 		}
 
-		static string ImageType(string extension)
+		static string MimeType(string extension)
 		{
-			string imageType = "";
+			string mimeType = "";
 			switch (extension) {
 				case ".txt":
 				case ".htm":
 				case ".html":
-					imageType = "text/html";
+					mimeType = "text/html";
 					break;
 				case ".css":
-					imageType = "text/css";
+					mimeType = "text/css";
 					break;
 				case ".js":
-					imageType = "text/javascript";
+					mimeType = "text/javascript";
 					break;
 				case ".png":
-					imageType = "image/png";
+					mimeType = "image/png";
 					break;
 				case ".jpg":
-					imageType = "image/jpg";
+					mimeType = "image/jpg";
 					break;
 				case ".gif":
-					imageType = "image/gif";
+					mimeType = "image/gif";
 					break;
 				case ".wav":
-					imageType = "audio/wav";
+					mimeType = "audio/wav";
 					break;
 				case ".mp3":
-					imageType = "audio/mp3";
+					mimeType = "audio/mp3";
 					break;
 				case ".mid":
-					imageType = "audio/midi";
+					mimeType = "audio/midi";
 					break;
 				default:
-					imageType = "*/*";
+					mimeType = "*/*";
 					break;
 			}
-			return imageType;
+			return mimeType;
 		}
 		/// <summary>
 		/// リクエスト応答をファイルで返す
@@ -410,7 +410,7 @@ namespace Velbezo
 					cn.res.KeepAlive = false;
 					cn.res.Headers.Add("etag", etag);
 					cn.res.Headers.Add("last-modified", File.GetLastWriteTime(cn.path).ToString("s"));
-					cn.res.ContentType = ImageType(cn.extension);
+					cn.res.ContentType = MimeType(cn.extension);
 					cn.res.ContentLength64 = strm.Length;
 					cn.fileSize = strm.Length;
 
