@@ -351,8 +351,7 @@ namespace Velbezo
 
                 MemoryStream ms = new MemoryStream();
                 byte[] receivedBytes = new BinaryReader(cn.istrm).ReadBytes(length);
-                int receivedLength = receivedBytes.Length;
-                ms.Write(receivedBytes, 0, receivedLength);
+                ms.Write(receivedBytes, 0, receivedBytes.Length);
 
                 ms.Seek(0, SeekOrigin.Begin);
 
@@ -588,7 +587,6 @@ namespace Velbezo
 
                 string newpath = "/" + String.Join("/", ss, 3, ss.Length - 3);
                 Console.WriteLine("Copy:{0}", newpath);
-                bool depth = ((cn.req.Headers["depth"] ?? "infinity").ToLower() == "infinity");
                 bool overwrite=false;
                 if ((cn.req.Headers["overwrite"] ?? "T").ToLower()=="t")
                 {
